@@ -12,7 +12,7 @@ namespace CCLotCount
 
 		NorleRio.MessLog mess;
 
-		private string DecodeItEx(string s)
+		internal static string DecodeItEx(string s)
 		{
 			int i, n, adjIndex;
 			char c;

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace NorleRio
+{
+	public class TList<T> : List<T>
+	{
+	}
+}
