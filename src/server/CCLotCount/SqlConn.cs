@@ -128,7 +128,7 @@ namespace NorleRio {
                 foreach (ConfigurationSection sect in appSettings.Sections) {
                     if (sect is ClientSettingsSection && sect.SectionInformation.Name.EndsWith(".Settings", true, CultureInfo.CurrentCulture)) {
                         foreach (SettingElement elem in ((ClientSettingsSection)sect).Settings) {
-                            list.Add(elem.Name, elem.Value.ValueXml.InnerXml);
+                            list.Add(elem.Name, elem.Value.ValueXml.InnerText);
                         }
                         break;
                     }
