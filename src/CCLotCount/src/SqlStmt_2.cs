@@ -185,6 +185,8 @@ public partial class SqlStmt
 
 				if (SQLParams.Count > 0)
 					{
+					cmd.CommandText = ParseKeys(selectStr, ParamKeys);	// ODBC binds ? markers by position
+					Hashtable values = new Hashtable();
 					foreach (DictionaryEntry de in SQLParams)
 						{
 						string key = (string)de.Key;
@@ -198,8 +200,10 @@ public partial class SqlStmt
 								dbType = s[1];
 								}
 							}
-						cmd.Parameters.Add(new OdbcParameter(key, de.Value));
+						values[key.ToLower()] = de.Value;
 						}
+					foreach (string key in ParamKeys)
+						cmd.Parameters.Add(new OdbcParameter(key, values[key]));
 					SQLParams.Clear();
 					}
 
