@@ -34,6 +34,12 @@ namespace CCLotCount.Tests
 			s.Conn.Close();
 		}
 
+		// Table lot from the stand-in in stubs/, holding lot 1 (count 12) and lot 2 (count 5).
+		public static void MakeLots()
+		{
+			Exec("DROP TABLE IF EXISTS lot", File.ReadAllText("lot.sql"), "INSERT INTO lot VALUES (1, 12)", "INSERT INTO lot VALUES (2, 5)");
+		}
+
 		public static string LogText(MessLog m)
 		{
 			return File.ReadAllText(m.GetDtFileName());

@@ -1,5 +1,4 @@
 using System.Collections;
-using System.IO;
 using NorleRio;
 using Xunit;
 
@@ -9,7 +8,7 @@ namespace CCLotCount.Tests
 	{
 		public ParamTests()
 		{
-			Db.Exec("DROP TABLE IF EXISTS lot", File.ReadAllText("lot.sql"), "INSERT INTO lot VALUES (1, 12)", "INSERT INTO lot VALUES (2, 5)");
+			Db.MakeLots();
 		}
 
 		[Fact]

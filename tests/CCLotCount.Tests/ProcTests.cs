@@ -20,8 +20,8 @@ namespace CCLotCount.Tests
 
 		public ProcTests()
 		{
-			Db.Exec("DROP TABLE IF EXISTS lotaccum", "DROP TABLE IF EXISTS lot", File.ReadAllText("lot.sql"),
-				"INSERT INTO lot VALUES (1, 12)", "INSERT INTO lot VALUES (2, 5)");
+			Db.Exec("DROP TABLE IF EXISTS lotaccum");
+			Db.MakeLots();
 			myFile.Delete(mess.GetDtFileName());
 		}
 
