@@ -43,9 +43,13 @@ namespace CCLotCount.Tests
 			r = new myDataRow(Row("11/12/2026 10:20:30 PM", 1, 2.5));
 			Assert.True(r.dtfetch("when", "dd/MM/yyyy H:mm:ss", out dt));	// AM/PM in the text
 			Assert.Equal(new DateTime(2026, 12, 11, 22, 20, 30), dt);
+			Assert.True(r.dtfetch("when", "dd/MM/yyyy HH:mm:ss", out dt));	// two-letter hour
+			Assert.Equal(new DateTime(2026, 12, 11, 22, 20, 30), dt);
 
 			r = new myDataRow(Row("11/12/2026 22:20:30", 1, 2.5));
 			Assert.True(r.dtfetch("when", "dd/MM/yyyy h:mm tt", out dt));	// seconds but no AM/PM
+			Assert.Equal(new DateTime(2026, 12, 11, 22, 20, 30), dt);
+			Assert.True(r.dtfetch("when", "dd/MM/yyyy hh:mm tt", out dt));	// two-letter hour
 			Assert.Equal(new DateTime(2026, 12, 11, 22, 20, 30), dt);
 
 			r = new myDataRow(Row("not a date", 1, 2.5));

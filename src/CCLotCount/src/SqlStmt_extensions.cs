@@ -147,11 +147,11 @@ using System.Data;
  					  string remStr = " tt";
  					  if (!fmt.Contains(remStr))
  					    remStr = "tt";
-						fmt = fmt.Replace(remStr, string.Empty).Replace("h:", "H:");
+						fmt = fmt.Replace(remStr, string.Empty).Replace("hh:", "HH:").Replace("h:", "H:");
 					}
 				} else if (isAMPM) {
 					fmt += " tt";
-					fmt = fmt.Replace("H:", "h:");
+					fmt = fmt.Replace("HH:", "hh:").Replace("H:", "h:");
 				}
 				int dotCnt = CountChars(":", fmt);
 				int dotCnt2 = CountChars(":", s);
