@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using NorleRio;
 using Xunit;
 
@@ -26,11 +28,19 @@ namespace CCLotCount.Tests
 		[Fact]
 		public void BuildUpdateAppliesDialectAndSuffix()
 		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");	// numbers are written with a decimal point all the same
 			SqlHelper h = new SqlHelper();	// SqlServer: key words and names with spaces are bracketed
-			h.Add("user", "a\r\nb");
-			h.Add("my col", 1.5);
-			h.Add("ok", true);
-			Assert.Equal("UPDATE t SET [user]='a'+char(13)+char(10)+'b',[my col]=1.5,ok=1 WHERE id=1", h.BuildUpdate("UPDATE t", "WHERE id=1"));
+			try
+			{
+				h.Add("user", "a\r\nb");
+				h.Add("my col", 1.5);
+				h.AddAmount("my col", 0.25);
+				h.Add("amount", (object)12.5m);
+				h.Add("ok", true);
+			}
+			finally { Thread.CurrentThread.CurrentCulture = culture; }
+			Assert.Equal("UPDATE t SET [user]='a'+char(13)+char(10)+'b',[my col]=1.75,amount=12.5,ok=1 WHERE id=1", h.BuildUpdate("UPDATE t", "WHERE id=1"));
 
 			h = new SqlHelper(SqlHelper.dbType.Oracle);
 			h.Add("at", new DateTime(2026, 12, 11, 10, 20, 0));
@@ -43,14 +53,14 @@ namespace CCLotCount.Tests
 			SqlHelper h = new SqlHelper(SqlHelper.dbType.Firebird);
 			h.Clear(true);
 			h.Add("id", new List<int> { 1, 2 });
-			h.Add("code", new List<string> { "a", "b'c" }, true);
+			Assert.Equal(1, h.Add("code", new List<string> { "a", "b'c" }, true));	// the index the column stands at
 			h.Add("gone", "null", false);
-			h.Add("lot_count", 5);
-			h.Add("lot_count", 9);	// in a where, a column may stand twice
-			h.SetCompare(3, ">");
-			h.SetCompare(4, "<");
+			h.SetCompare(h.Add("lot_count", 5), ">");
+			h.SetCompare(h.Add("lot_count", 9), "<");	// in a where, a column may stand twice
 			Assert.Equal("WHERE id in (1,2) and code in ('a','b''c') and gone is null and lot_count>5 and lot_count<9 ORDER BY id",
 				h.BuildWhere("WHERE", "ORDER BY id"));
+			h.Remove("gone");	// the compares after it move up with their columns
+			Assert.Equal("id in (1,2) and code in ('a','b''c') and lot_count>5 and lot_count<9", h.BuildWhere());
 		}
 
 		[Fact]

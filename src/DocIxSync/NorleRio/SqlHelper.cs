@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -152,6 +153,8 @@ namespace NorleRio
                 this.ColumnList.RemoveAt(index);
                 this.ValueList.RemoveAt(index);
                 this.QuotedList.RemoveAt(index);
+                if (index < this.CompareList.Count)
+                    this.CompareList.RemoveAt(index);
             }
         }
         #endregion
@@ -177,7 +180,7 @@ namespace NorleRio
                 this.ColumnList.Add(CheckCols(colName.ToLower()));
                 this.ValueList.Add(CheckVals(val,colName));
                 this.QuotedList.Add(quotes);
-                colIndex = this.ColumnList.Count;
+                colIndex = this.ColumnList.Count - 1;
             }
             return colIndex;
         }
@@ -218,7 +221,7 @@ namespace NorleRio
             }
             else
             {
-                ValueList[colIndex] = (Convert.ToDouble(ValueList[colIndex]) + value).ToString();
+                ValueList[colIndex] = (Convert.ToDouble(ValueList[colIndex], CultureInfo.InvariantCulture) + value).ToString(CultureInfo.InvariantCulture);
             }
             return colIndex;
         }
@@ -380,7 +383,7 @@ namespace NorleRio
 
         public int Add(string colName, double f)
         {
-            return Add(colName, f.ToString(), false);
+            return Add(colName, f.ToString(CultureInfo.InvariantCulture), false);
         }
 
         public int Add(string colName, Int64 i64)
@@ -543,7 +546,7 @@ namespace NorleRio
                 this.ColumnList.Add(CheckCols(colName.ToLower()));
                 this.ValueList.Add(items);
                 this.QuotedList.Add(quotes);
-                colIndex = this.ColumnList.Count;
+                colIndex = this.ColumnList.Count - 1;
             }
             return colIndex;
         }
@@ -593,7 +596,7 @@ namespace NorleRio
                 {
                     try
                     {
-                        return Add(colName, o.ToString(), false);
+                        return Add(colName, Convert.ToString(o, CultureInfo.InvariantCulture), false);
                     }
                     catch {  }
                 }
