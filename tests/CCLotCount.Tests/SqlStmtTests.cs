@@ -69,9 +69,20 @@ namespace CCLotCount.Tests
 			Assert.True(conn.InTransaction());
 			Assert.True(s.DoSQL("INSERT INTO fetchme (id) VALUES (3)"));
 			Assert.False(other.DoSQL("SELECT id FROM fetchme WHERE id = 3"));
-			conn.EndTransaction();
+			Assert.True(conn.EndTransaction());
 			Assert.False(conn.InTransaction());
 			Assert.True(other.DoSQL("SELECT id FROM fetchme WHERE id = 3"));
+
+			Db.Exec("DROP TABLE IF EXISTS onlyonce", "CREATE TABLE onlyonce (id int UNIQUE DEFERRABLE INITIALLY DEFERRED)");
+			conn.StartTransaction();
+			s.DoSQL("INSERT INTO onlyonce VALUES (1)");
+			s.DoSQL("INSERT INTO onlyonce VALUES (1)");
+			Assert.False(conn.EndTransaction());	// the commit fails on the key
+			Assert.Contains("onlyonce", conn.LastError);
+			Assert.False(conn.InTransaction());
+			Assert.False(other.DoSQL("SELECT id FROM onlyonce WHERE id = 1"));
+			Assert.True(s.DoSQL("INSERT INTO onlyonce VALUES (2)"));	// back to committing each statement
+			Assert.True(other.DoSQL("SELECT id FROM onlyonce WHERE id = 2"));
 			conn.Close();
 			other.Conn.Close();
 		}

@@ -59,17 +59,21 @@ namespace NorleRio {
         }
 
 
-        public void EndTransaction() {
+        public bool EndTransaction() {
+            bool committed = true;
             if (trans != null) {
                 try {
                     trans.Commit();
-                    trans.Dispose();
                 }
                 catch (Exception ex) {
+                    committed = false;
+                    LastError = ex.Message;
                     if (Mess != null) { Mess.Flush("EndTransaction: " + ex.Message); }
                 }
+                trans.Dispose();
                 trans = null;
             }
+            return committed;
         }
 
         public bool InTransaction() { return (trans != null); }
