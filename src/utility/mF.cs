@@ -9,10 +9,12 @@ namespace NorleRio
 {
 	public static class myFile
 	{
-		public static void	WriteAllText(string file, string data, Encoding enc)
+		public static bool	WriteAllText(string file, string data, Encoding enc)
 		{
+			bool retv = true;
 			try { System.IO.File.WriteAllText(file, data, enc); }
-			catch { }
+			catch { retv = false; }
+			return retv;
 		}
 
 		public static bool	Exists(string Filename) { return Exists(Filename, false); }
@@ -57,7 +59,7 @@ namespace NorleRio
 				if (overwrite) { if (File.Exists(tFilename)) { File.Delete(tFilename); } }
 				File.Move(fFilename, tFilename);
 			}
-			catch { }
+			catch { tFilename = string.Empty; }
 			return tFilename;
 		}
 
@@ -86,7 +88,7 @@ namespace NorleRio
 					File.Copy(fFilename, tFilename);
 				}
 			}
-			catch { }
+			catch { tFilename = string.Empty; }
 			return tFilename;
 		}
 
@@ -219,7 +221,7 @@ namespace NorleRio
 						for (int i = 0; i < data.Columns.Count; i++)
 						{
 							if (i > 0) { l += ","; }
-							l += data.Columns[i].ColumnName;
+							l += CsvField(data.Columns[i].ColumnName);
 						}
 						fstream.WriteLine(l);
 						foreach (DataRow row in data.Rows)
@@ -228,14 +230,22 @@ namespace NorleRio
 							for (int i = 0; i < data.Columns.Count; i++)
 							{
 								if (i>0) { l += ","; }
-								l += row[i];
+								l += CsvField(row[i]);
 							}
 							fstream.WriteLine(l);
 						}
 					}
 				}
-			} catch { }
+			} catch { retv = string.Empty; }
 			return retv;
+		}
+
+		// a value holding a comma, quote or line break is quoted, its quotes doubled
+		private static string CsvField(object o)
+		{
+			string v = Convert.ToString(o);
+			if (v.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0) { v = "\"" + v.Replace("\"", "\"\"") + "\""; }
+			return v;
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Text;
 using NorleRio;
 using Xunit;
 
@@ -36,12 +37,14 @@ namespace CCLotCount.Tests
 			Directory.CreateDirectory(dir);
 			DataTable dt = new DataTable();
 			dt.Columns.Add("id", typeof(int));
-			dt.Columns.Add("name", typeof(string));
+			dt.Columns.Add("name, first", typeof(string));
 			dt.Rows.Add(1, "a");
 			dt.Rows.Add(2, DBNull.Value);
+			dt.Rows.Add(3, "b,\"c\"\nd");
 			string name = Export.ExportCSV(dt, dir);
 			Assert.EndsWith(".csv", name);
-			Assert.Equal(new[] { "id,name", "1,a", "2," }, File.ReadAllLines(Path.Combine(dir, name)));
+			Assert.Equal(new[] { "id,\"name, first\"", "1,a", "2,", "3,\"b,\"\"c\"\"", "d\"" }, File.ReadAllLines(Path.Combine(dir, name)));
+			Assert.Equal(string.Empty, Export.ExportCSV(dt, Path.Combine(dir, "none")));	// no such folder
 		}
 
 		[Fact]
@@ -51,7 +54,8 @@ namespace CCLotCount.Tests
 			Assert.False(myDirectory.Exists(sub));
 			Assert.NotNull(myDirectory.Create(sub));
 			string a = Path.Combine(sub, "a.txt"), b = Path.Combine(sub, "b.txt");
-			File.WriteAllText(a, "one");
+			Assert.True(myFile.WriteAllText(a, "one", Encoding.ASCII));
+			Assert.False(myFile.WriteAllText(Path.Combine(dir, "none", "a.txt"), "one", Encoding.ASCII));
 			Assert.True(myFile.Copy(a, b));
 			Assert.False(myFile.Copy(Path.Combine(sub, "none.txt"), b));
 
@@ -66,6 +70,10 @@ namespace CCLotCount.Tests
 
 			myFile.Move(a, backup, false, true);	// overwrite
 			Assert.False(myFile.Exists(a));
+			Assert.Equal(string.Empty, myFile.Move(b, a, false));	// b is gone
+			string longest = Path.Combine(sub, new string('a', 251) + ".txt");	// a name of 255, its backup's too long
+			File.WriteAllText(longest, "one");
+			Assert.Equal(string.Empty, myFile.BackUp(longest));
 			myDirectory.Delete(sub);	// not empty: stays
 			Assert.True(myDirectory.Exists(sub));
 		}
