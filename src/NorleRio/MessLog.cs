@@ -4,7 +4,7 @@ using System.IO;
 
 namespace NorleRio
 {
-	public class MessLog : TList<string>
+	public class MessLog : List<string>
 	{
 		private const string DATEFORMAT = "HH:mm:ss.fff dd/MM/yy";
 

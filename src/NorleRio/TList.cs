@@ -1,8 +1,0 @@
-using System.Collections.Generic;
-
-namespace NorleRio
-{
-	public class TList<T> : List<T>
-	{
-	}
-}
