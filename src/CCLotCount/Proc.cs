@@ -79,7 +79,7 @@ namespace CCLotCount
 						Dictionary<int, int> lc = new Dictionary<int, int>();
 						for (bool Go = s.DoSQLFormat("SELECT id, lot_count FROM lot"); Go; Go = s.dbSkip())
 						{ lc.Add(s.ifetch("id"), s.ifetch("lot_count")); }
-						DateTime fstst = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
+						DateTime repTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
 						SqlHelper hp = new SqlHelper(SqlHelper.dbType.Firebird);
 						string sstm;
 						foreach (KeyValuePair<int, int> kv in lc)
@@ -87,7 +87,7 @@ namespace CCLotCount
 							hp.Clear();
 							hp.Add("lot_id", kv.Key);
 							hp.Add("lot_count", kv.Value);
-							hp.Add("rep_time", fstst);
+							hp.Add("rep_time", repTime);
 							sstm = hp.BuildInsert("INSERT INTO lotaccum");
 							s.DoSQL(sstm);
 							mess.Flush("Lot Id {0} Count {1}", kv.Key, kv.Value);

@@ -120,11 +120,11 @@ namespace NorleRio
 					checkDateChange();
 					try
 					{
-						using (FileStream fsstringate = new FileStream(OpenFile, FileMode.OpenOrCreate))
+						using (FileStream fs = new FileStream(OpenFile, FileMode.OpenOrCreate))
 						{
-							using (StreamWriter fstream = new StreamWriter(fsstringate))
+							using (StreamWriter fstream = new StreamWriter(fs))
 							{
-								fsstringate.Seek(0, SeekOrigin.End);
+								fs.Seek(0, SeekOrigin.End);
 								if (AddVersion) { try { fstream.WriteLine(".....................  Version - " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString()); } catch { } AddVersion = false; }
 								for (int i=0; i<sa.Length; i++) { fstream.WriteLine(sa[i]); }
 							}
@@ -164,7 +164,7 @@ namespace NorleRio
 		{
 			string dirname = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
 			int fx = dirname.LastIndexOf("/");
-			if (fx >= 0) { dirname = dirname.Replace('/', '\u005C'); }
+			if (fx >= 0) { dirname = dirname.Replace('/', '\\'); }
 			if (dirname.ToLower().StartsWith("file:"))
 			{
 				dirname = dirname.Substring(5);

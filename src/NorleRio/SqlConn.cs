@@ -35,7 +35,7 @@ namespace NorleRio {
         public String ConfigStr = String.Empty;
         public bool ignoreDupErr;
         private List<SqlStmt> stmts = new List<SqlStmt>();
-        private List<SqlConn.schemaLayout> SchemaGet = new List<schemaLayout>();
+        private List<SqlConn.schemaLayout> SchemaLayouts = new List<schemaLayout>();
 
 
 
@@ -243,42 +243,42 @@ namespace NorleRio {
         }
 
         public void SetupRestrictions() {
-            SchemaGet.Clear();
+            SchemaLayouts.Clear();
             DataTable schema = dbConnection.GetSchema("Restrictions");
             if (schema != null) {
-                List<string> CollectionNames = new List<string>(fRestrictionNames);
-                List<string> DetailCollectionNames = new List<string>(fCollectionNames);
+                List<string> RestrictionNames = new List<string>(fRestrictionNames);
+                List<string> CollectionNames = new List<string>(fCollectionNames);
                 List<string> DetailRestrictionNames = new List<string>(fDetailRestrictionNames);
-                List<string> DetailDetailCollectionNames = new List<string>(fDetailCollectionNames);
+                List<string> DetailCollectionNames = new List<string>(fDetailCollectionNames);
 
                 foreach (DataRow row in schema.Rows) {
                     String schemaName = row.fetch("CollectionName").ToLower();
                     for (int tried=0;tried<2;tried++) {
-                        List<string> Names,Names2;
+                        List<string> Collections, Restrictions;
                         if (tried==0) {
-                            Names = DetailCollectionNames;
-                            Names2 = CollectionNames;
+                            Collections = CollectionNames;
+                            Restrictions = RestrictionNames;
                         } else {
-                            Names = DetailDetailCollectionNames;
-                            Names2 = DetailRestrictionNames;
+                            Collections = DetailCollectionNames;
+                            Restrictions = DetailRestrictionNames;
                         }
-                        if (Names.Contains(schemaName)) {
+                        if (Collections.Contains(schemaName)) {
                             String restriction = row.fetch("RestrictionName").ToLower();
-                            if (!Names2.Contains(restriction)) { break; }
-                            int ix = SchemaGet.FindIndex(ByName(schemaName));
+                            if (!Restrictions.Contains(restriction)) { break; }
+                            int ix = SchemaLayouts.FindIndex(ByName(schemaName));
                             if (ix < 0) {
                                 schemaLayout sm = new schemaLayout();
                                 sm.schemaName = schemaName;
                                 sm.Restrictions = new System.Collections.ArrayList();
-                                SchemaGet.Add(sm);
-                                ix = SchemaGet.FindIndex(ByName(schemaName));
+                                SchemaLayouts.Add(sm);
+                                ix = SchemaLayouts.FindIndex(ByName(schemaName));
                             }
                             int rNumber = row.ifetch("RestrictionNumber");
                             rNumber--;
                             for (int ri = 0; ri < rNumber; ri++) {
-                                SchemaGet[ix].Restrictions.Add(null);
+                                SchemaLayouts[ix].Restrictions.Add(null);
                             }
-                            SchemaGet[ix].Restrictions.Add(restriction);
+                            SchemaLayouts[ix].Restrictions.Add(restriction);
                             break;
                         }
                     }
@@ -294,19 +294,19 @@ namespace NorleRio {
         }
 
         private string[] GetRestrictions(ref String sname, string rest, ref String rname) {
-            if (SchemaGet.Count == 0) { SetupRestrictions(); }
+            if (SchemaLayouts.Count == 0) { SetupRestrictions(); }
             string[] result = new string[0];
             rname = String.Empty;
-            int ix = SchemaGet.FindIndex(ByName(sname));
+            int ix = SchemaLayouts.FindIndex(ByName(sname));
             #region handle exception on Indexed
             if (ix < 0 && sname == "IndexColumns") {
                 // Indexes, Columns also has Indexes as a restriction
                 sname = "Indexes";
-                ix = SchemaGet.FindIndex(ByName(sname));
+                ix = SchemaLayouts.FindIndex(ByName(sname));
             }
             #endregion
             if (ix >= 0) {
-                System.Collections.ArrayList restrics = new System.Collections.ArrayList(SchemaGet[ix].Restrictions);
+                System.Collections.ArrayList restrics = new System.Collections.ArrayList(SchemaLayouts[ix].Restrictions);
                 if (restrics.Count > 0) {
                     rname = restrics[restrics.Count - 1].ToString();
                     restrics[restrics.Count - 1] = rest;
