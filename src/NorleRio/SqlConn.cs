@@ -35,7 +35,7 @@ namespace NorleRio {
         public String ConfigStr = String.Empty;
         public bool ignoreDupErr;
         private List<SqlStmt> stmts = new List<SqlStmt>();
-        private List<SqlConn.schemaLayout> SchemaLayouts = new List<schemaLayout>();
+        private List<schemaLayout> SchemaLayouts = new List<schemaLayout>();
 
 
 
@@ -283,7 +283,6 @@ namespace NorleRio {
                         }
                     }
                 }
-                schema = null;
             }
         }
 
@@ -385,7 +384,6 @@ namespace NorleRio {
                         result.Add(name + row.sfetch(tField));
                     }
                 }
-                schema = null;
             }
             catch { }
             return result.ToArray();
@@ -537,7 +535,6 @@ namespace NorleRio {
                     }
                     finally {
                         sql.Close();
-                        sql = null;
                     }
                 }
                 if (index && schema.Rows.Count == 0 && restrict.Length > 1) {

@@ -787,7 +787,7 @@ namespace NorleRio
                 if (ix!=0)
                     sb.Append(",");
 
-                sb.Append(FieldFixUp((string)this.ColumnList[ix]) + "=");
+                sb.Append(FieldFixUp(this.ColumnList[ix]) + "=");
 
                 string val = this.ValueList[ix].ToString();
                 if (this.QuotedList[ix] || val.Length == 0)
@@ -815,7 +815,7 @@ namespace NorleRio
             {
                 if (ix != 0)
                     sb.Append(",");
-                sb.Append(FieldFixUp((string)this.ColumnList[ix]));
+                sb.Append(FieldFixUp(this.ColumnList[ix]));
             }
 
             sb.Append(") " + mid + " (");
@@ -876,7 +876,7 @@ namespace NorleRio
                             all = all + ",";
                         all = all + valx;
                     }
-                    sb.Append(FieldFixUp((string)ColumnList[ix])+" in (" + all + ")");
+                    sb.Append(FieldFixUp(ColumnList[ix])+" in (" + all + ")");
                 }
                 else
                 {
@@ -888,7 +888,7 @@ namespace NorleRio
                     valx = (string)ValueList[ix];
                     if (compare == "=" && valx.ToLower() == "null" && !QuotedList[ix])
                         compare = " is ";
-                    sb.Append(FieldFixUp((string)ColumnList[ix]) + compare);
+                    sb.Append(FieldFixUp(ColumnList[ix]) + compare);
                     if (QuotedList[ix] || valx.Length == 0)
                         sb.Append("'" + FixUpEx(valx) + "'");
                     else
@@ -949,12 +949,12 @@ namespace NorleRio
                 bool noCmp = true;
                 if (qcmp != null)
                 {
-                    int cmpIndex = qcmp.FindIndex((string)ColumnList[ix]);
+                    int cmpIndex = qcmp.FindIndex(ColumnList[ix]);
                     if (cmpIndex >= 0)
                         noCmp = ((string)qcmp.ValueList[cmpIndex] != (string)ValueList[ix]);
                 }
                 if (noCmp)
-                    diff.Add((string)ColumnList[ix]);
+                    diff.Add(ColumnList[ix]);
             }
             return diff.ToArray();
         }

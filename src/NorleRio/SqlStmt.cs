@@ -190,14 +190,12 @@ public partial class SqlStmt
 					foreach (DictionaryEntry de in SQLParams)
 						{
 						string key = (string)de.Key;
-						string dbType = string.Empty;
 						if (key.Contains("|"))	// optional datainfo in the key
 							{
 							string [] s = key.Split(new char[]{'|'});
 							if (s.Length > 1)
 								{
 								key = s[0];
-								dbType = s[1];
 								}
 							}
 						values[key.ToLower()] = de.Value;
